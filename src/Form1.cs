@@ -763,7 +763,7 @@ namespace NetScriptingProj
 				// The module name is cut off the full executable path to leave its folder, with
 				// the trailing separator. So C:\Tools\host.exe becomes C:\Tools\docs.html.
 				Process me = Process.GetCurrentProcess();
-				string myPath = me.MainModule.FileName;
+				string myPath = Application.ExecutablePath;
 				int nameLength = me.MainModule.ModuleName.Length;
 				int newLength = myPath.Length - nameLength;
 				myPath = myPath.Substring( 0, newLength );

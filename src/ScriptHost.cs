@@ -218,6 +218,11 @@ namespace NetScriptingProj
                 {
                 codePage += "using System;\r\n";
                 text = addWrapperToPage(false,text,out modificationA, out modificationB);
+                // The wrapper counts the using line as line 1, which stands where the last
+                // directive line is on the user's page; move its lines onto the user's page.
+                // Int32.MaxValue, for no such line, wraps to a negative line that matches no error.
+                modificationA += textStartsAtLine - 2;
+                modificationB += textStartsAtLine - 2;
                 }
 			else
                 {
