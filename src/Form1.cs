@@ -489,6 +489,8 @@ namespace NetScriptingProj
 	
 		private void FileOpen_Click(object sender, System.EventArgs e)
 		{
+			if( !checkFileChangeOK() ) return;
+
 			OpenFileDialog openDialog = new OpenFileDialog();
 			openDialog.Filter = "DotNet Script Host files (*.ns)|*.ns|All files (*.*)|*.*";
 			openDialog.FilterIndex = 1;
@@ -501,16 +503,20 @@ namespace NetScriptingProj
 
 		private void fileOpen(string filename )
 		{
-			mFilename = filename;
 			try
 			{
-				TextReader reader = File.OpenText(mFilename);
-				mOriginalText = reader.ReadToEnd();
-				reader.Close();
+				using( TextReader reader = File.OpenText(filename) )
+				{
+					mOriginalText = reader.ReadToEnd();
+				}
 			}
-			catch( Exception )
+			catch( Exception ex )
 			{
+				// A file that can't be read leaves the name and the text as they were.
+				msgBox( "Open Failed. " + ex.Message );
+				return;
 			}
+			mFilename = filename;
 			CodeTextBox.Text = mOriginalText;
 			CodeTextBox.Select( 0, 0 );
 			setTitle();
@@ -526,9 +532,10 @@ namespace NetScriptingProj
 			}
 			try
 			{
-				StreamWriter writer = File.CreateText(mFilename);
-				writer.Write(CodeTextBox.Text );
-				writer.Close();
+				using( StreamWriter writer = File.CreateText(mFilename) )
+				{
+					writer.Write(CodeTextBox.Text );
+				}
 				// The baseline is updated only after the write succeeds, so a failed save still
 				// counts as unsaved.
 				mOriginalText = CodeTextBox.Text;
@@ -555,9 +562,10 @@ namespace NetScriptingProj
 				mFilename = saveDialog.FileName;
 				try
 				{
-					StreamWriter writer = File.CreateText(mFilename);
-					writer.Write(CodeTextBox.Text );
-					writer.Close();
+					using( StreamWriter writer = File.CreateText(mFilename) )
+					{
+						writer.Write(CodeTextBox.Text );
+					}
 					mOriginalText = CodeTextBox.Text;
 				}
 				catch( Exception ex )
@@ -583,7 +591,7 @@ namespace NetScriptingProj
 
 		/// <summary>
 		/// Compares against the text as last loaded or saved. Cancel returns false; Yes saves
-		/// first, and No goes on and discards the changes.
+		/// first and goes on only if the save took place, and No goes on and discards the changes.
 		/// </summary>
 		private bool checkFileChangeOK()
 		{
@@ -597,6 +605,7 @@ namespace NetScriptingProj
 				if( res == DialogResult.Yes )
 				{
 					FileSave_Click(null,null);
+					return CodeTextBox.Text == mOriginalText;
 				}
 			}
 			return true;
@@ -616,11 +625,20 @@ namespace NetScriptingProj
 				return;
 			}
 
+			try
+			{
+				using( TextReader reader = File.OpenText(dropped) )
+				{
+					mOriginalText = reader.ReadToEnd();
+				}
+			}
+			catch( Exception ex )
+			{
+				msgBox( "Open Failed. " + ex.Message );
+				return;
+			}
 			mFilename = dropped;
-			TextReader reader = File.OpenText(mFilename);
-			mOriginalText = reader.ReadToEnd();
 			CodeTextBox.Text = mOriginalText;
-			reader.Close();
 			setTitle();
 			CodeTextBox.Select( 0, 0 );
 		}

@@ -316,9 +316,8 @@ namespace NetScriptingProj
 			String currentLine = lineReader.ReadLine();
 			while ( currentLine != null )
 			    {
-				// The cut is made at the first comment marker even when it sits inside a string
-				// literal.
-				int commentStartIndex = currentLine.IndexOf(comment);
+				// The cut is made at the first comment marker outside string and character literals.
+				int commentStartIndex = indexOutsideLiterals(currentLine, comment, false);
 				if ( commentStartIndex == -1 )
 				    {
 	        	    // Every line keeps its line break, so the line count stays the same for error
@@ -335,6 +334,45 @@ namespace NetScriptingProj
 
 		    return retval;
 		    }
+
+
+
+		/// <summary>
+		/// Returns where marker first stands in line outside string and character literals, or -1.
+		/// A wholeWord marker counts only where no letter, digit or _ touches it, so "classes"
+		/// holds no "class".
+		/// </summary>
+		private int indexOutsideLiterals( String line, String marker, bool wholeWord )
+			{
+			char quote = ' ';
+			bool verbatim = false;
+			for ( int i = 0; i < line.Length; i++ )
+				{
+				char c = line[i];
+				if ( quote != ' ' )
+					{
+					//a backslash escapes the next character, except in a verbatim @"..." string
+					if ( c == '\\' && !verbatim ) { i++; }
+					else if ( c == quote ) { quote = ' '; }
+					}
+				else if ( String.CompareOrdinal(line, i, marker, 0, marker.Length) == 0
+					&& !( wholeWord && ( isWordChar(line, i - 1) || isWordChar(line, i + marker.Length) ) ) )
+					{
+					return i;
+					}
+				else if ( c == '"' || c == '\'' )
+					{
+					quote = c;
+					verbatim = ( i > 0 && line[i - 1] == '@' );
+					}
+				}
+			return -1;
+			}
+
+		private bool isWordChar( String line, int index )
+			{
+			return index >= 0 && index < line.Length && ( Char.IsLetterOrDigit(line[index]) || line[index] == '_' );
+			}
 
 
 
@@ -431,7 +469,7 @@ namespace NetScriptingProj
 
 				// A class or namespace that appears before any statement means the page is taken
 				// as a full program and passed on unwrapped.
-				if ( line.IndexOf(codeClass) != -1 || line.IndexOf(codeNamespace) != -1 )
+				if ( indexOutsideLiterals(line, codeClass, true) != -1 || indexOutsideLiterals(line, codeNamespace, true) != -1 )
 				    {
 					toRetVal +=line + "\n";
         	        toRetVal += repl.ReadToEnd();
@@ -440,8 +478,8 @@ namespace NetScriptingProj
 
                 lineTrimmed = line.Trim().ToLower();
 	            // Using lines and blank lines stay outside the wrapper, since C# requires using
-	            // directives before the class.
-	            if ( lineTrimmed.StartsWith( usingStatement ) || lineTrimmed == ""  )
+	            // directives before the class. A using block, "using (", is a statement.
+	            if ( ( lineTrimmed.StartsWith( usingStatement ) && !lineTrimmed.Substring( usingStatement.Length ).TrimStart().StartsWith( "(" ) ) || lineTrimmed == ""  )
 		            {
 		            toRetVal += line + "\n";
                 	}
@@ -455,7 +493,7 @@ namespace NetScriptingProj
 			//The first statement after the using lines opens the wrapper class and Main(),
 			//unless it is already a class or namespace.
 			lineTrimmed = line.Trim().ToLower();
-		    if ( lineTrimmed.IndexOf(codeClass) == -1 && lineTrimmed.IndexOf(codeNamespace) == -1  )
+		    if ( indexOutsideLiterals(lineTrimmed, codeClass, true) == -1 && indexOutsideLiterals(lineTrimmed, codeNamespace, true) == -1  )
 		        {
 				modifiedLineA = currentLine;
 				toRetVal += mModificationA;
@@ -480,18 +518,18 @@ namespace NetScriptingProj
 					break;
 					}
 						
-				if ( line.IndexOf(codeNamespace) != -1 )
+				if ( indexOutsideLiterals(line, codeNamespace, true) != -1 )
 					{
-					int classIndex = line.IndexOf(codeNamespace);
+					int classIndex = indexOutsideLiterals(line, codeNamespace, true);
 					line = line.Insert(classIndex,"}}");
 					modifiedLineB = currentLine;
 					toRetVal+=line + "\n";
 					toRetVal += repl.ReadToEnd();
 					return toRetVal;
 					}
-				else if ( line.IndexOf(codeClass) != -1 )
+				else if ( indexOutsideLiterals(line, codeClass, true) != -1 )
 					{
-					int classIndex = line.IndexOf(codeClass);
+					int classIndex = indexOutsideLiterals(line, codeClass, true);
 					line = line.Insert(classIndex,"}}");
 					modifiedLineB = currentLine;
 					toRetVal+=line + "\n";

@@ -27,6 +27,8 @@ namespace NetScriptingProj
 			// alive when it exits.
 			Thread.CurrentThread.IsBackground = true;
 			
+			try
+				{
       				MethodInfo mainFunc = mAss.EntryPoint;
 
 				//find parameters to main function
@@ -49,15 +51,21 @@ namespace NetScriptingProj
 					actualArgs[0] = emptyArray;
 				  	mainFunc.Invoke(null,actualArgs);
 				  	}
+				}
+			catch( Exception )
+				{
+				// An exception thrown by the script ends the script only, not the host, and the
+				// timer below is still stopped.
+				}
 
 				// The timer is copied to a local first because the field can be replaced or set to
 				// null on another thread.
 				System.Threading.Timer timeoutTimer = mTimeoutTimer;
 				if ( timeoutTimer != null )
 					{
-					// Stopping the timer means a script that has already finished is not aborted
-					// later.
-					timeoutTimer.Change(Timeout.Infinite,0);
+					// Stopping and releasing the timer means a script that has already finished is
+					// not aborted later.
+					timeoutTimer.Dispose();
 					}
 				mTimeoutTimer = null;
 			}
@@ -91,7 +99,9 @@ namespace NetScriptingProj
 
 			mThread = new Thread(new ThreadStart(go));
 
-			mThread.Start();
+			// The timer of an earlier run, still armed if that run was stopped or aborted, is
+			// released, and the new one is set before the thread starts, so go() stops its own.
+			if ( mTimeoutTimer != null ) { mTimeoutTimer.Dispose(); }
 
         	if ( !startTimeoutTimer )
 				{
@@ -103,6 +113,8 @@ namespace NetScriptingProj
 				{
 	           	mTimeoutTimer = new System.Threading.Timer(new TimerCallback(timeoutTimerCallback), null, timeout*1000, Timeout.Infinite);
 				}
+
+			mThread.Start();
         	}
 
 

@@ -58,6 +58,40 @@ namespace NetScriptingProj.Tests
 		}
 
 		/// <summary>
+		/// Makes f the program's window, so that msgBox asks, and answers each dialog that act
+		/// opens with the next answer, Cancel when none is left; gives the dialogs' titles.
+		/// </summary>
+		private static string answering( Form1 f, Action act, params DialogResult[] answers )
+		{
+			string titles = "";
+			int n = 0;
+			System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer();
+			timer.Interval = 100;
+			timer.Tick += delegate
+			{
+				Form dialog = Application.OpenForms.Cast<Form>().FirstOrDefault( o => o.Modal );
+				if( dialog != null )
+				{
+					titles += ( n == 0 ? "" : "," ) + dialog.Text;
+					dialog.DialogResult = n < answers.Length ? answers[n] : DialogResult.Cancel;
+					n++;
+				}
+			};
+			typeof(Form1).GetField( "mMainForm", mAll ).SetValue( null, f );
+			timer.Start();
+			try
+			{
+				act();
+			}
+			finally
+			{
+				timer.Dispose();
+				typeof(Form1).GetField( "mMainForm", mAll ).SetValue( null, null );
+			}
+			return titles;
+		}
+
+		/// <summary>
 		/// Starts Form1.Main on a thread of its own, hands the shown window to look, and closes it
 		/// with File > Exit; Main must then return.
 		/// </summary>
@@ -125,6 +159,25 @@ namespace NetScriptingProj.Tests
 			field<MenuItem>( f, "FileNew" ).PerformClick();
 			Assert.Equal( "", editor( f ).Text );
 			Assert.Equal( "Sollanix DotNet Script Host", f.Text );
+
+			// Yes to the question and then a cancelled Save As keep the unsaved page.
+			f = formWith( "unsaved" );
+			Assert.Equal( "Sollanix DotNet Script Host,Save As", answering( f, () => field<MenuItem>( f, "FileNew" ).PerformClick(), DialogResult.Yes ) );
+			Assert.Equal( "unsaved", editor( f ).Text );
+		}
+
+		[Fact]
+		public void fileOpenAsksFirstAndKeepsPageOnFailure()
+		{
+			string page = tempPage( "old" );
+			Form1 f = new Form1();
+			call( f, "fileOpen", page );
+			call( f, "fileOpen", Path.Combine( Path.GetTempPath(), Guid.NewGuid() + ".ns" ) );
+			Assert.Equal( "old", editor( f ).Text );
+			Assert.Equal( Path.GetFileName( page ) + " - Sollanix DotNet Script Host", f.Text );
+
+			editor( f ).Text = "changed";
+			Assert.Equal( "Sollanix DotNet Script Host", answering( f, () => field<MenuItem>( f, "FileOpen" ).PerformClick(), DialogResult.Cancel ) );
 		}
 
 		[Fact]
@@ -150,10 +203,14 @@ namespace NetScriptingProj.Tests
 		{
 			string page = tempPage( "dropped" );
 			Form1 f = new Form1();
-			DataObject data = new DataObject( DataFormats.FileDrop, new[] { page, tempPage( "second" ) } );
-			call( f, "Form1_DragDrop", f, new DragEventArgs( data, 0, 0, 0, DragDropEffects.Copy, DragDropEffects.Copy ) );
-			Assert.Equal( "dropped", editor( f ).Text );
-			Assert.Equal( Path.GetFileName( page ) + " - Sollanix DotNet Script Host", f.Text );
+			foreach( string[] files in new[] { new[] { page, tempPage( "second" ) }, new[] { Path.GetTempPath() } } )
+			{
+				// A folder can't be read, and leaves the page as it was.
+				DataObject data = new DataObject( DataFormats.FileDrop, files );
+				call( f, "Form1_DragDrop", f, new DragEventArgs( data, 0, 0, 0, DragDropEffects.Copy, DragDropEffects.Copy ) );
+				Assert.Equal( "dropped", editor( f ).Text );
+				Assert.Equal( Path.GetFileName( page ) + " - Sollanix DotNet Script Host", f.Text );
+			}
 		}
 
 		[Fact]
@@ -181,6 +238,12 @@ namespace NetScriptingProj.Tests
 			field<MenuItem>( f, "ScriptGo" ).PerformClick();
 			Assert.True( f.mScriptThread.join( 30 ) );
 			Assert.Equal( 42, AppDomain.CurrentDomain.GetData( "go" ) );
+
+			// A script that throws ends alone, and its timer is released.
+			editor( f ).Text = mCSharp + "throw new Exception();\n";
+			Assert.True( f.runScript( true ) );
+			Assert.True( f.mScriptThread.join( 30 ) );
+			Assert.Null( typeof(ScriptThread).GetField( "mTimeoutTimer", mAll ).GetValue( f.mScriptThread ) );
 		}
 
 		[Fact]
@@ -261,6 +324,10 @@ namespace NetScriptingProj.Tests
 			Assert.Equal( 2, errors.Length );
 			Assert.StartsWith( "(4,9) Error: ", errors[0] );
 			Assert.StartsWith( "(5,19) Error: ", errors[1] );
+
+			// A using block is a statement, and "//" or "class" in a literal or a name is neither a
+			// comment nor a class.
+			Assert.False( new ScriptHost().compile( mCSharp + "using (var r = new System.IO.StringReader(\"a class\")) { }\nstring site = @\"http://example.org\\\";\nint classCount = 1;\n" ).Errors.HasErrors );
 
 			// A page that starts with a class is compiled as it is.
 			Assert.False( new ScriptHost().compile( mCSharp + "class P { static void Main() { } }\n" ).Errors.HasErrors );
