@@ -625,22 +625,7 @@ namespace NetScriptingProj
 				return;
 			}
 
-			try
-			{
-				using( TextReader reader = File.OpenText(dropped) )
-				{
-					mOriginalText = reader.ReadToEnd();
-				}
-			}
-			catch( Exception ex )
-			{
-				msgBox( "Open Failed. " + ex.Message );
-				return;
-			}
-			mFilename = dropped;
-			CodeTextBox.Text = mOriginalText;
-			setTitle();
-			CodeTextBox.Select( 0, 0 );
+			fileOpen( dropped );
 		}
 
 		private void setTitle()
