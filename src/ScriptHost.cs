@@ -34,10 +34,10 @@ namespace NetScriptingProj
                 {
                 //find the compiler that generates .net from JScript.NET, and compile
                 Assembly jScriptAssembly = Assembly.LoadWithPartialName("Microsoft.JScript,Version=7.0.3300.0");
-                CodeDomProvider cppcp =
+                CodeDomProvider jScriptProvider =
                     (CodeDomProvider)jScriptAssembly.
                     CreateInstance("Microsoft.JScript.JScriptCodeProvider", true);
-                return cppcp.CreateCompiler();
+                return jScriptProvider.CreateCompiler();
                 }
             else    //unknown language
                 {
@@ -58,7 +58,7 @@ namespace NetScriptingProj
         nextLine = nextLine.Substring(instructionName.Length).Trim();
 
         //must be of form:        language = "c#", name="asdf"
-        String language=null;
+        String value=null;
         while ( true )
             {
 
@@ -100,15 +100,15 @@ namespace NetScriptingProj
 	            int endQuote = nextLine.IndexOf("\"");
 	            if (endQuote == -1) { return null; }
 
-	            language = nextLine.Substring(0,endQuote);
+	            value = nextLine.Substring(0,endQuote);
 		        }
 
-                // On the other branch language stays null, so the loop goes on with whatever text
+                // On the other branch value stays null, so the loop goes on with whatever text
                 // is left after the pair it skipped.
-                if ( language != null ) { break; }
+                if ( value != null ) { break; }
             }
 
-        return language;
+        return value;
 		}
 
 
@@ -123,7 +123,7 @@ namespace NetScriptingProj
 		public CompilerResults compile( String codePageOriginal)
         {
         	TextReader reader = new StringReader(codePageOriginal);
-        	String file;
+        	String line;
         	String codePage="";
 
 
@@ -139,23 +139,23 @@ namespace NetScriptingProj
             String timeout = null;
 
 			//this is the first line of the actual script text
-			file = reader.ReadLine();
+			line = reader.ReadLine();
 			int textStartsAtLine = 1;
 
 			bool done=false;
-			while ( (!done) && (file != null) )
+			while ( (!done) && (line != null) )
     			{
-    			file = file.Trim();
-    			if (file.StartsWith("@"))
+    			line = line.Trim();
+    			if (line.StartsWith("@"))
 		    		{
 		    		// Lower-casing here makes directive names, language names and assembly names
 		    		// all case-insensitive. It is also why the base references below are compared
 		    		// in lower case.
-		    		file = file.Remove(0,1).Trim().ToLower();
+		    		line = line.Remove(0,1).Trim().ToLower();
 
-		        	if (file.StartsWith("assembly"))
+		        	if (line.StartsWith("assembly"))
 		    	    	{
-		        		String assembly = getInstructionParam(file,"assembly","name");
+		        		String assembly = getInstructionParam(line,"assembly","name");
 		        		if ( assembly != null )
 		    		        {
 							//Remove it first, so each assembly is referenced only once.
@@ -164,18 +164,18 @@ namespace NetScriptingProj
 				            }
 				        }
 
-            		else if (file.StartsWith("script"))
+            		else if (line.StartsWith("script"))
             			{
             			// The first script directive that names a language wins. Later ones cannot
             			// override it, and the same goes for timeout.
             			if (language == null)
             				{
-	        	        	language = getInstructionParam(file,"script","language");
+	        	        	language = getInstructionParam(line,"script","language");
     	    	        	}
 
             			if (timeout == null)
             				{
-	        	        	timeout = getInstructionParam(file,"script","timeout");
+	        	        	timeout = getInstructionParam(line,"script","timeout");
     	    	        	}
     	    	    	}
 
@@ -183,7 +183,7 @@ namespace NetScriptingProj
                     // numbers in compiler errors still line up with the user's page.
                     codePage += '\n';
 
-                    file = reader.ReadLine();
+                    line = reader.ReadLine();
                     textStartsAtLine++;
 	        		  	}
 
@@ -210,9 +210,9 @@ namespace NetScriptingProj
             //wrap the page if it is C#
 			int modificationA = 0;
 			int modificationB = 0;
-			// At this point file holds the first line that is not a directive, or null if the page
+			// At this point line holds the first line that is not a directive, or null if the page
 			// had only directives. Concatenating null adds nothing.
-			string text = file + '\n' + reader.ReadToEnd();
+			string text = line + '\n' + reader.ReadToEnd();
 			
             if ( language  == "c#" || language == "cs" || language == "csharp" )
                 {
@@ -520,8 +520,8 @@ namespace NetScriptingProj
 						
 				if ( indexOutsideLiterals(line, codeNamespace, true) != -1 )
 					{
-					int classIndex = indexOutsideLiterals(line, codeNamespace, true);
-					line = line.Insert(classIndex,"}}");
+					int namespaceIndex = indexOutsideLiterals(line, codeNamespace, true);
+					line = line.Insert(namespaceIndex,"}}");
 					modifiedLineB = currentLine;
 					toRetVal+=line + "\n";
 					toRetVal += repl.ReadToEnd();
