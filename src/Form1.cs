@@ -613,9 +613,7 @@ namespace NetScriptingProj
 
 		private void Form1_DragDrop(object sender, System.Windows.Forms.DragEventArgs e)
 		{
-			e.Data.GetFormats();
-			object o = e.Data.GetData(DataFormats.FileDrop);
-			string [] strArray = (string [])o;
+			string [] strArray = (string [])e.Data.GetData(DataFormats.FileDrop);
 			// Only the first dropped file is opened.
 			string dropped = strArray[0];
 			

@@ -256,8 +256,7 @@ namespace NetScriptingProj
 			StringEnumerator enumerator = usedAssemblies.GetEnumerator();
 			while ( enumerator.MoveNext() )
 				{
-				String name = (String)enumerator.Current;
-    	        cp.ReferencedAssemblies.Add(name);
+    	        cp.ReferencedAssemblies.Add(enumerator.Current);
         		}
 
 
